@@ -1,0 +1,77 @@
+using System;
+using System.ComponentModel.Composition;
+using System.ComponentModel.Composition.Hosting;
+using System.Diagnostics;
+using System.IO.Pipes;
+using System.Linq;
+using System.ServiceModel;
+using AutomationApiHost;
+using Core.Api.Tools;
+using Xunit;
+
+namespace Tests
+{
+    #region Test Services
+
+    [ServiceContract]
+    public interface IStartContract { [OperationContract] void Ping(); }
+
+    [ServiceContract]
+    public interface IPipeOneContract { [OperationContract] void Ping(); }
+
+    [ServiceContract]
+    public interface IPipeTwoContract { [OperationContract] void Ping(); }
+
+    public class TestService : IStartContract, IPipeOneContract, IPipeTwoContract
+    {
+        public void Ping()
+        {
+        }
+    }
+
+    public class Provider<TContract> : IApiProvider
+    {
+        public Type ContractType => typeof(TContract);
+
+        public Type ImplementaionType => typeof(TestService);
+    }
+
+    [Export(typeof(IApiProvider))]
+    public class StartProvider : Provider<IStartContract>
+    {
+    }
+
+    #endregion Test Services
+
+    public class HostTests
+    {
+        [Fact]
+        public void ComposedToolWithoutLicenceDoesNotStart()
+        {
+            var catalog = new AggregateCatalog(new AssemblyCatalog(typeof(ITool).Assembly), new AssemblyCatalog(typeof(HostTests).Assembly));
+            using (var container = new CompositionContainer(catalog))
+            {
+                var tool = Assert.Single(container.GetExportedValues<ITool>());
+                Assert.IsType<WCFHostToolIde>(tool);
+                Assert.False(tool.Start());
+            }
+        }
+
+        [Fact]
+        public void EachProviderIsHostedOnItsOwnPipe()
+        {
+            new WCFHostToolIde(new IApiProvider[] { new Provider<IPipeOneContract>(), new Provider<IPipeTwoContract>() }).RegisterWcfHost();
+
+            var process = Process.GetCurrentProcess();
+            var processName = "PortalPipe" + process.ProcessName + process.Id;
+            foreach (var contract in new[] { nameof(IPipeOneContract), nameof(IPipeTwoContract) })
+            {
+                using (var pipe = new NamedPipeClientStream(".", processName + "\\" + processName + "\\" + contract))
+                {
+                    pipe.Connect(5000);
+                    Assert.True(pipe.IsConnected);
+                }
+            }
+        }
+    }
+}
