@@ -113,6 +113,8 @@ namespace AutomationApiHost
                         MaxReceivedMessageSize = int.MaxValue
                     },
                     pipeName);
+                if (IsElevated())
+                    AddHttpDiscoveryEndpoint(contractType, nameServiceHost);
                 // A failing Open throws out of the loop, so providers after it are not hosted.
                 nameServiceHost.Open();
             }

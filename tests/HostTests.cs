@@ -4,6 +4,7 @@ using System.ComponentModel.Composition.Hosting;
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Linq;
+using System.Net;
 using System.ServiceModel;
 using AutomationApiHost;
 using Core.Api.Tools;
@@ -22,7 +23,10 @@ namespace Tests
     [ServiceContract]
     public interface IPipeTwoContract { [OperationContract] void Ping(); }
 
-    public class TestService : IStartContract, IPipeOneContract, IPipeTwoContract
+    [ServiceContract]
+    public interface IHttpContract { [OperationContract] void Ping(); }
+
+    public class TestService : IStartContract, IPipeOneContract, IPipeTwoContract, IHttpContract
     {
         public void Ping()
         {
@@ -71,6 +75,27 @@ namespace Tests
                     pipe.Connect(5000);
                     Assert.True(pipe.IsConnected);
                 }
+            }
+        }
+
+        [Fact]
+        public void ElevatedHostServesDiscoveryEndpointOverHttp()
+        {
+            new WCFHostToolIde(new IApiProvider[] { new Provider<IHttpContract>() }).RegisterWcfHost();
+
+            Assert.NotEqual(GetStatus("http://localhost/NotHosted"), GetStatus("http://localhost/" + nameof(IHttpContract)));
+        }
+
+        private static HttpStatusCode? GetStatus(string url)
+        {
+            try
+            {
+                using (var response = (HttpWebResponse)WebRequest.Create(url).GetResponse())
+                    return response.StatusCode;
+            }
+            catch (WebException exception)
+            {
+                return (exception.Response as HttpWebResponse)?.StatusCode;
             }
         }
     }
