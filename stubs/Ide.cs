@@ -63,17 +63,14 @@ namespace Core.Api.Service
 
 namespace Core.Api.Tools
 {
+    /// <summary>
+    /// Started by the IDE; Start returns whether the tool started.
+    /// </summary>
     public interface ITool
     {
-        /// <summary>
-        /// Starts the tool; returns whether it started.
-        /// </summary>
         bool Start();
     }
 
-    /// <summary>
-    /// Handed in by the IDE from other plug-ins.
-    /// </summary>
     public interface IApiProvider
     {
         Type ContractType { get; }
@@ -105,8 +102,6 @@ namespace Neo.ApplicationFramework.Tools
 {
     public abstract class ToolBaseIde : Core.Api.Tools.ITool
     {
-        #region Public Methods
-
         public bool Start()
         {
             RegisterFeatureAccess();
@@ -115,10 +110,6 @@ namespace Neo.ApplicationFramework.Tools
             Init();
             return true;
         }
-
-        #endregion Public Methods
-
-        #region Protected Methods
 
         protected virtual void RegisterFeatureAccess()
         {
@@ -134,8 +125,6 @@ namespace Neo.ApplicationFramework.Tools
         }
 
         protected abstract bool HasAccess { get; }
-
-        #endregion Protected Methods
 
         private readonly List<SecuredFeature> m_Features = new List<SecuredFeature>();
     }

@@ -3,7 +3,6 @@ using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using System.Diagnostics;
 using System.IO.Pipes;
-using System.Linq;
 using System.Net;
 using System.ServiceModel;
 using AutomationApiHost;
@@ -12,8 +11,6 @@ using Xunit;
 
 namespace Tests
 {
-    #region Test Services
-
     [ServiceContract]
     public interface IStartContract { [OperationContract] void Ping(); }
 
@@ -45,8 +42,6 @@ namespace Tests
     {
     }
 
-    #endregion Test Services
-
     public class HostTests
     {
         [Fact]
@@ -67,14 +62,11 @@ namespace Tests
             new WCFHostToolIde(new IApiProvider[] { new Provider<IPipeOneContract>(), new Provider<IPipeTwoContract>() }).RegisterWcfHost();
 
             var process = Process.GetCurrentProcess();
-            var processName = "PortalPipe" + process.ProcessName + process.Id;
+            var name = "PortalPipe" + process.ProcessName + process.Id;
             foreach (var contract in new[] { nameof(IPipeOneContract), nameof(IPipeTwoContract) })
             {
-                using (var pipe = new NamedPipeClientStream(".", processName + "\\" + processName + "\\" + contract))
-                {
+                using (var pipe = new NamedPipeClientStream(".", name + "\\" + name + "\\" + contract))
                     pipe.Connect(5000);
-                    Assert.True(pipe.IsConnected);
-                }
             }
         }
 
@@ -83,14 +75,14 @@ namespace Tests
         {
             new WCFHostToolIde(new IApiProvider[] { new Provider<IHttpContract>() }).RegisterWcfHost();
 
-            Assert.NotEqual(GetStatus("http://localhost/NotHosted"), GetStatus("http://localhost/" + nameof(IHttpContract)));
+            Assert.NotEqual(GetStatus("NotHosted"), GetStatus(nameof(IHttpContract)));
         }
 
-        private static HttpStatusCode? GetStatus(string url)
+        private static HttpStatusCode? GetStatus(string path)
         {
             try
             {
-                using (var response = (HttpWebResponse)WebRequest.Create(url).GetResponse())
+                using (var response = (HttpWebResponse)WebRequest.Create("http://localhost/" + path).GetResponse())
                     return response.StatusCode;
             }
             catch (WebException exception)
