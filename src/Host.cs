@@ -91,20 +91,20 @@ namespace AutomationApiHost
             var currentProcess = Process.GetCurrentProcess();
             // The pipe name carries the process name and id, so each running instance gets its own
             // pipes, for example a process named Foo with id 1234 gives PortalPipeFoo1234.
-            var processName = string.Format("PortalPipe{0}{1}", currentProcess.ProcessName, currentProcess.Id);
-            foreach (var byProvider in m_ApiProviders)
+            var pipeBaseName = string.Format("PortalPipe{0}{1}", currentProcess.ProcessName, currentProcess.Id);
+            foreach (var apiProvider in m_ApiProviders)
             {
-                var contractType = byProvider.ContractType;
-                var implementationType = byProvider.ImplementaionType;
+                var contractType = apiProvider.ContractType;
+                var implementationType = apiProvider.ImplementaionType;
                 // Every provider gets the same base address, so each endpoint is told apart only
                 // by its contract name under that base.
-                var namedPipeBaseAddress = string.Format("net.pipe://localhost/{0}", processName);
+                var namedPipeBaseAddress = string.Format("net.pipe://localhost/{0}", pipeBaseName);
                 // Each provider gets its own host, which is opened and kept alive only by WCF; no
                 // reference to it is stored here.
-                var nameServiceHost = new ServiceHost(implementationType, new Uri(namedPipeBaseAddress));
-                var pipeName = string.Format("{0}/{1}", processName, contractType.Name);
+                var serviceHost = new ServiceHost(implementationType, new Uri(namedPipeBaseAddress));
+                var pipeName = string.Format("{0}/{1}", pipeBaseName, contractType.Name);
 
-                nameServiceHost.AddServiceEndpoint(contractType,
+                serviceHost.AddServiceEndpoint(contractType,
                     new NetNamedPipeBinding
                     {
                         // increase max pool buffer size otherwise large results executions will fail
@@ -114,9 +114,9 @@ namespace AutomationApiHost
                     },
                     pipeName);
                 if (IsElevated())
-                    AddHttpDiscoveryEndpoint(contractType, nameServiceHost);
+                    AddHttpDiscoveryEndpoint(contractType, serviceHost);
                 // A failing Open throws out of the loop, so providers after it are not hosted.
-                nameServiceHost.Open();
+                serviceHost.Open();
             }
         }
 
