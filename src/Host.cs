@@ -135,7 +135,7 @@ namespace AutomationApiHost
         {
             // The WSHttp address and the metadata address are the same URL, built from the
             // contract name alone.
-            var httpGetUrl = string.Format("http://{0}/{1}", "localhost", contractType.Name);
+            var httpGetUrl = string.Format("http://localhost/{0}", contractType.Name);
             serviceHost.AddServiceEndpoint(contractType, new WSHttpBinding(), httpGetUrl);
             serviceHost.Description.Behaviors.Add(new ServiceDiscoveryBehavior());
             serviceHost.Description.Behaviors.Add(new ServiceMetadataBehavior { HttpGetEnabled = true, HttpGetUrl = new Uri(httpGetUrl) });
